@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace KeyWordsGateway
+{
+    /// <summary>
+    /// Kinds of SQL field value: text or integer.
+    /// </summary>
+    enum SqlFieldType { SqlString, SqlInt };
+}

@@ -32,11 +32,7 @@ namespace KeyWordsGateway
             {
                 if (serverSocket != null)
                 {
-                    if (serverSocket.Connected)
-                    {
-                        serverSocket.Shutdown(SocketShutdown.Both);
-                        serverSocket.Close();
-                    }
+                    serverSocket.Close();
                 }
             }
             catch (Exception ex)

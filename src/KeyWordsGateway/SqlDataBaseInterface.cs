@@ -39,7 +39,7 @@ namespace KeyWordsGateway
         public static extern int GetRecord([In] String table
                                           ,[In] String[] whereFields
                                           ,[In] String[] getFields
-                                          ,[Out,MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] String[] resultsFields);
+                                          ,[Out,MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] IntPtr[] resultsFields);
 
 
         [DllImport("KWDatabaseIL.dll", CharSet = CharSet.Ansi)]
@@ -148,7 +148,13 @@ namespace KeyWordsGateway
             {
                 try
                 {
-                    Records = GetRecord(sqlTableType, wFields, gFields, rFields);
+                    // Mono copies no [Out] String[] back, so the results come as pointers.
+                    IntPtr[] results = new IntPtr[rFields.Length];
+                    Records = GetRecord(sqlTableType, wFields, gFields, results);
+                    for (int i = 0; i < results.Length; i++)
+                    {
+                        rFields[i] = Marshal.PtrToStringAnsi(results[i]);
+                    }
                 }
                 catch (DllNotFoundException e)
                 {

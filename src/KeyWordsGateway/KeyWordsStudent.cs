@@ -169,6 +169,9 @@ namespace KeyWordsGateway
 
         public void SetUpdatedFlag(bool update)
         {
+            this.Update = update;
+            String[] setFields = { kSqlInt, mFields[UPDATED_FIELD].name, mFields[UPDATED_FIELD].stringValue, kStudentTableEnd };
+            UpdateStudent(setFields);
         }
 
 

@@ -130,24 +130,24 @@ namespace KeyWordsGateway
 
         /// <summary>
         /// Reads queued messages until none remain, sending each response before reading the next.
-        /// An exception is logged and ends the loop, so later messages are not read in this call.
+        /// An exception is logged and the loop goes on with the next message.
         /// </summary>
         public void NewMessageReadyHandler()
         {
-            try
+            HTTPMessage request = serverConnection.GetNextMessage();
+            while (request != null)
             {
-                HTTPMessage request = serverConnection.GetNextMessage();
-                while (request != null)
+                try
                 {
                     // Parse or session failures give an empty response, which is still sent.
                     string response = ProcessRequest(request);
                     serverConnection.BeginSendData(response);
-                    request = serverConnection.GetNextMessage();
                 }
-            }
-            catch (Exception exceptionHandling)
-            {
-                ClientLogging.Instance.LogException(exceptionHandling);
+                catch (Exception exceptionHandling)
+                {
+                    ClientLogging.Instance.LogException(exceptionHandling);
+                }
+                request = serverConnection.GetNextMessage();
             }
         }
 

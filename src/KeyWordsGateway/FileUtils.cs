@@ -118,16 +118,15 @@ namespace KeyWordsGateway
         }
 
         /// <summary>
-        /// Returns the path of an existing file and follows a .lnk shortcut to its target. Returns
-        /// empty if the file or the target is missing. The extension check here is case-sensitive,
-        /// so a ".LNK" path is returned as given.
+        /// Returns the path of an existing file and follows a .lnk shortcut, in any case, to its
+        /// target. Returns empty if the file or the target is missing.
         /// </summary>
         public static string ResolveFilePath(string filePath)
         {
             string resolvedFilePath = filePath;
             if (File.Exists(resolvedFilePath))
             {
-                if (filePath.EndsWith(kShortcutExt))
+                if (filePath.EndsWith(kShortcutExt, StringComparison.OrdinalIgnoreCase))
                 {
                     resolvedFilePath = GetShortcutTargetFile(filePath);
                     // File.Exists is false for folders, so a shortcut to a folder or a deleted

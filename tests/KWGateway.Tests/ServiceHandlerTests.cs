@@ -17,7 +17,6 @@ namespace KeyWordsGateway.Tests
         private readonly TcpListener mListener = new TcpListener(IPAddress.Loopback, 50060);
         private readonly ServiceHandler mHandler = new ServiceHandler();
         private Socket mGateway;
-        private int mRequestID;
 
         public ServiceHandlerTests()
         {

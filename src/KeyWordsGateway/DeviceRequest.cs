@@ -5,9 +5,8 @@ using ValvaLix;
 namespace KeyWordsGateway
 {
     /// <summary>
-    /// A device's request as the device server relays it. A login's body,
-    /// &lt;data&gt;&lt;username&gt;...&lt;/username&gt;&lt;password&gt;...&lt;/password&gt;&lt;/data&gt;,
-    /// gives mUserName and mPassword; a body that can't be read so sets mParseError.
+    /// A device's request as the device server relays it. A login's XML body gives mUserName
+    /// (data/username) and mPassword (data/password); a body that can't be read so sets mParseError.
     /// </summary>
     public class DeviceRequest
     {

@@ -32,7 +32,11 @@ namespace KeyWordsGateway
             {
                 if (serverSocket != null)
                 {
-                    serverSocket.Close();
+                    if (serverSocket.Connected)
+                    {
+                        serverSocket.Shutdown(SocketShutdown.Both);
+                        serverSocket.Close();
+                    }
                 }
             }
             catch (Exception ex)

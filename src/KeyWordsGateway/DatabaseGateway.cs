@@ -35,8 +35,8 @@ namespace KeyWordsGateway
                     if (serverSocket.Connected)
                     {
                         serverSocket.Shutdown(SocketShutdown.Both);
-                        serverSocket.Close();
                     }
+                    serverSocket.Close();
                 }
             }
             catch (Exception ex)
@@ -86,6 +86,7 @@ namespace KeyWordsGateway
             catch (Exception ex)
             {
                 ClientLogging.Instance.LogExceptionWithMessage(ex, "StartListening listening loop exception");
+                serverSocket.Close();
                 throw ex;
             }
 
@@ -122,7 +123,15 @@ namespace KeyWordsGateway
 
             // configure us to accept data on our local socket
             Socket ourSockect = (Socket)ar.AsyncState;
-            Socket clientSocket = ourSockect.EndAccept(ar);
+            Socket clientSocket;
+            try
+            {
+                clientSocket = ourSockect.EndAccept(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return; // StopListening closed the listener
+            }
             StateObject state = new StateObject();
             state.clientSocket  = clientSocket;
             state.serverSocket = ourSockect;
@@ -172,8 +181,16 @@ namespace KeyWordsGateway
                     state.sb.Append(Encoding.UTF8.GetString(state.buffer, 0, bytesRead));
 
 
+                    // A request is whole once its SRP element closes; till then wait for the rest.
                     content = state.sb.ToString();
-                    state.sb = new StringBuilder();
+                    if (content.TrimEnd().EndsWith("</SRP>"))
+                    {
+                        state.sb = new StringBuilder();
+                    }
+                    else
+                    {
+                        content = "";
+                    }
 
 
                     if (content.Length > 0)
@@ -220,6 +237,7 @@ namespace KeyWordsGateway
                         {
                             ClientLogging.Instance.Log("Client already disconnected");
                         }
+                        currentSocket.Close();
                     }
 
                     if (serverSocket != null)
@@ -234,6 +252,11 @@ namespace KeyWordsGateway
 
                     closeSocket = false;
                 }
+                catch (ObjectDisposedException ex)
+                {
+                    closeSocket = false; // the listener was stopped: nothing to re-start
+                    ClientLogging.Instance.LogExceptionWithMessage(ex, "Could not re-start Server Socket");
+                }
                 catch (Exception ex)
                 {
                     ClientLogging.Instance.LogExceptionWithMessage(ex, "Could not re-start Server Socket");
@@ -247,12 +270,12 @@ namespace KeyWordsGateway
         private static void Send(Socket handler, String data)
         {
              
-            int len = data.Length + DatabaseGateway.HeaderLength;
+            int len = Encoding.UTF8.GetByteCount(data) + DatabaseGateway.HeaderLength;
 
 
             string header = String.Format(DatabaseGateway.SocketHeader, len); 
 
-            byte[] byteData = Encoding.ASCII.GetBytes(header + data);
+            byte[] byteData = Encoding.UTF8.GetBytes(header + data);
 
             handler.BeginSend(byteData, 0, byteData.Length, SocketFlags.None,
                 new AsyncCallback(DatabaseGateway.SendCallback), handler);
@@ -265,11 +288,6 @@ namespace KeyWordsGateway
                 Socket handler = (Socket)ar.AsyncState;
                 int bytesSent = handler.EndSend(ar);
                 Console.WriteLine("Sent {0} bytes to client.", bytesSent);
-
-                StateObject state = new StateObject();
-                state.clientSocket = handler;
-                handler.BeginReceive(state.buffer, 0, StateObject.BUFFER_SIZE, SocketFlags.None, new AsyncCallback(DatabaseGateway.ReadCallback), state);
-
             }
             catch (Exception e)
             {
@@ -336,7 +354,7 @@ namespace KeyWordsGateway
             XmlNodeList aNodeList;
             string TableName = string.Empty;
             string[] ReadField = new string[50];
-            string[] WhereString = new string[12];
+            string[] WhereString = new string[13]; // four conditions and the End
             string[] Results = new string[50];
 
             // define the table we are going to use
@@ -362,9 +380,9 @@ namespace KeyWordsGateway
 
             // find the WHERE part of the message
             aNodeList = aMsg.GetElementsByTagName("WHR");
+            count = 0;
             if ((aNodeList != null) && (aNodeList.Count > 0))
             {
-                count = 0;
                 foreach (XmlNode aNode in aNodeList[0].ChildNodes)
                 {
                     WhereString[count++] = aNode.Attributes["t"].Value;

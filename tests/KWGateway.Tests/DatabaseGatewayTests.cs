@@ -1,18 +1,21 @@
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using ValvaLix;
 using Xunit;
 
 namespace KeyWordsGateway.Tests
 {
     /// <summary>
-    /// The gateway, started once: a listener that is stopped can't take back a client's disconnect.
+    /// The gateway that the tests talk to, on localhost:50067.
     /// </summary>
     public class GatewayFixture
     {
+        internal readonly DatabaseGateway Gateway = new DatabaseGateway();
+
         public GatewayFixture()
         {
-            new DatabaseGateway().StartListening();
+            Gateway.StartListening();
         }
     }
 
@@ -22,8 +25,11 @@ namespace KeyWordsGateway.Tests
             "<item t=\"SqlString\" n=\"firstName\" v=\"\"/></GET><WHR><item t=\"SqlString\" n=\"username\" v=\"ann\"/></WHR></KWH></SRP>";
         private const string kQueryStudents = "<SRP aid=\"kw\"><KWH v=\"2\" op=\"gtqu\"><QUERY>select username, firstName from Student order by studentID</QUERY></KWH></SRP>";
 
-        public DatabaseGatewayTests()
+        private readonly DatabaseGateway mGateway;
+
+        public DatabaseGatewayTests(GatewayFixture fixture)
         {
+            mGateway = fixture.Gateway;
             TestDatabase.Reset();
         }
 
@@ -37,7 +43,7 @@ namespace KeyWordsGateway.Tests
             stream.Write(data, 0, data.Length);
             string header = Encoding.ASCII.GetString(Read(stream, 25));
             Assert.Matches(@"^KWDATA/1\.0 Length: \d{4}\r\r$", header);
-            return Encoding.ASCII.GetString(Read(stream, int.Parse(header.Substring(19, 4)) - 25));
+            return Encoding.UTF8.GetString(Read(stream, int.Parse(header.Substring(19, 4)) - 25));
         }
 
         private static byte[] Read(NetworkStream stream, int count)
@@ -67,6 +73,16 @@ namespace KeyWordsGateway.Tests
                 Assert.Equal("<SRP aid=\"kw\"><KWH v=\"1\"><RES a=\"alw\" /><DATA count=\"2\"><item t=\"SqlInt\" n=\"studentID\" v=\"1\" />" +
                     "<item t=\"SqlString\" n=\"firstName\" v=\"Ann\" /></DATA></KWH></SRP>", Ask(client, kGetAnn));
                 Assert.Contains("<DATA count=\"0\" />", Ask(client, kGetAnn.Replace("v=\"ann\"", "v=\"nobody\"")));
+
+                SqlDataBaseInterface.Instance.RunSql("update Student set firstName = 'Zoë' where username = 'ann'");
+                Assert.Contains("<item t=\"SqlString\" n=\"firstName\" v=\"Zoë\" />", Ask(client, kGetAnn));
+
+                // Four fields and no WHR section; four conditions.
+                Assert.Contains("<DATA count=\"4\">", Ask(client, kGetAnn.Replace("<item t=\"SqlString\" n=\"firstName\" v=\"\"/>",
+                    "<item t=\"SqlString\" n=\"firstName\" v=\"\"/><item t=\"SqlString\" n=\"lastName\" v=\"\"/><item t=\"SqlInt\" n=\"rpID\" v=\"-1\"/>")
+                    .Replace("<WHR><item t=\"SqlString\" n=\"username\" v=\"ann\"/></WHR>", "")));
+                Assert.Contains("<DATA count=\"2\">", Ask(client, kGetAnn.Replace("</WHR>", "<item t=\"SqlString\" n=\"password\" v=\"pw1\"/>" +
+                    "<item t=\"SqlInt\" n=\"studentID\" v=\"1\"/><item t=\"SqlString\" n=\"firstName\" v=\"Zoë\"/></WHR>")));
             }
         }
 
@@ -101,8 +117,35 @@ namespace KeyWordsGateway.Tests
                 Assert.Contains("<DATA rc=\"-1\" fc=\"0\" />", Ask(client, kQueryStudents.Replace("select", "selct")));
                 Assert.Contains("<RES a=\"alw\" d=\"-1\" />", Ask(client,
                     "<SRP aid=\"kw\"><KWH v=\"1\" op=\"rnsql\"><SQLMSG>update Nowhere set x = 1</SQLMSG></KWH></SRP>"));
-                Assert.Equal("", Ask(client, "<SRP><KWH op=\"gt\">"));
+                Assert.Equal("", Ask(client, "<SRP><KWH op=\"gt\"></SRP>"));
                 Assert.Contains("<DATA rc=\"2\" fc=\"2\">", Ask(client, kQueryStudents));
+            }
+        }
+
+        [Fact]
+        public void ARequestSplitAcrossTwoWrites_IsAnsweredOnce()
+        {
+            using (TcpClient client = Connect())
+            {
+                Assert.Contains("<DATA rc=\"2\" fc=\"2\">", Ask(client, kQueryStudents));
+                byte[] data = Encoding.UTF8.GetBytes(kQueryStudents);
+                client.GetStream().Write(data, 0, 40);
+                Thread.Sleep(200);
+                Assert.Contains("<DATA rc=\"2\" fc=\"2\">", Ask(client, kQueryStudents.Substring(40)));
+            }
+        }
+
+        [Fact]
+        public void StopListening_FreesThePort()
+        {
+            mGateway.StopListening();
+            try
+            {
+                Assert.Throws<SocketException>(() => new TcpClient("localhost", 50067));
+            }
+            finally
+            {
+                mGateway.StartListening();
             }
         }
 

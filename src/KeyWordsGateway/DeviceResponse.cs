@@ -98,7 +98,7 @@ string.Format("<data><status code=\"401\"></status><authenticate admin=\"false\"
 			}
 				string xml = 
 string.Format("<data><status code=\"409\"/><activity id=\"nameafile\">\r\n" +
-				"<title>Send File</title><application id=\" name=\"/>\r\n" +
+				"<title>Send File</title><application id=\"\" name=\"\"/>\r\n" +
 				"<actions>\r\n" +
 				"<respond>\r\n" +
 				"<prompt>{0}Type a file name and press enter to send.</prompt>\r\n" +

@@ -72,7 +72,7 @@ namespace KeyWordsGateway
                 return 0;
             }
 
-            if (msgLength >= 93)
+            if (msgLength >= 763) // the user section's last lesson ends at byte 762
             {
                 fileOffset = 1;//Offset for firmware version
 

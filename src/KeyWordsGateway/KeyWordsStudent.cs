@@ -294,7 +294,7 @@ namespace KeyWordsGateway
                 kSqlInt, kStudentFieldChecked, kMinusOne,
                 kSqlInt, kStudentFieldDevice, kMinusOne,
                 kSqlInt, kStudentFieldFileNumber, kMinusOne,
-                kSqlInt, kStudentUserName, kEmpty,
+                kSqlString, kStudentUserName, kEmpty,
                 kSqlInt, kStudentRPStudent, kMinusOne,
                 kStudentTableEnd
             };

@@ -42,7 +42,7 @@ namespace KeyWordsGateway
 
         public int intValue 
         {
-            get { return Convert.ToInt16(mValue); }
+            get { return Convert.ToInt32(mValue); }
             set { mValue = String.Format("{0,10}", value); }
         }
  

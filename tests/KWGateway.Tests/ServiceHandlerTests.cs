@@ -153,6 +153,7 @@ namespace KeyWordsGateway.Tests
         [Fact]
         public void Upload_GoesToThatDevicesStudent_AndWithoutLoginGetsThePrompt()
         {
+            SqlDataBaseInterface.Instance.RunSql("update Student set studentID = 40000 where username = 'bob'");
             Register();
             Login("dev1", "ann", "pw1");
             Login("dev2", "bob", "pw2");
@@ -163,8 +164,12 @@ namespace KeyWordsGateway.Tests
             Assert.Contains("<prompt>Log in to send your lessons</prompt>", answer);
             Assert.Equal("", TestDatabase.Rows(kLessonColumns));
 
+            // A file too short to hold the lessons is answered, and nothing is saved.
+            Assert.Contains("Request-ID: dev1/lessons", Ask("dev1", "/lessons", file.Substring(0, 100)));
+            Assert.Equal("", TestDatabase.Rows(kLessonColumns));
+
             Ask("dev2", "/lessons", file);
-            Assert.Equal("2", TestDatabase.Rows("select studentID from StudentLesson"));
+            Assert.Equal("40000", TestDatabase.Rows("select studentID from StudentLesson"));
         }
 
         [Fact]
@@ -211,8 +216,8 @@ namespace KeyWordsGateway.Tests
             Register();
             Login("dev1", "ann", "pw1");
 
-            // A data file shorter than ILessonTransfer reads throws.
-            Write(Request("dev1", "/lessons", new string('x', 100)) +
+            // A data file whose passed list holds more lessons than there are throws.
+            Write(Request("dev1", "/lessons", new string('x', 763)) +
                 Request("dev2", "/login", "<data><username>bob</username><password>pw2</password></data>"));
 
             Assert.Contains("Request-ID: dev2/login", ReadMessage());

@@ -51,7 +51,7 @@ namespace ValvaLix
 			mResponseStatusCode = "";
 			mResponseStatusMessage = "";
 			mMsgType = eMessageType.unknown;
-			mHeaders = new System.Collections.Generic.Dictionary<string, string>(); 
+			mHeaders = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); 
 		}
 
 
@@ -90,7 +90,7 @@ namespace ValvaLix
                 mMsgType = eMessageType.response;
 
                 mResponseStatusCode = lines[1];
-                mResponseStatusMessage = lines[2].Trim();
+                mResponseStatusMessage = String.Join(" ", lines, 2, lines.Length - 2).Trim();
             }
 
             if (mMsgType == HTTPMessage.eMessageType.unknown)
@@ -111,8 +111,8 @@ namespace ValvaLix
                     String key = line.Substring(0, colonPos).Trim();
                     String value = line.Substring(colonPos + 1).Trim();
                     
-                    mHeaders.Add(key, value);
-                    if (key == "Content-Length")
+                    mHeaders[key] = value;
+                    if (key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
                     {
                         contentLength = int.Parse(value);
                         //consume content body
@@ -131,7 +131,7 @@ namespace ValvaLix
                 
                 if (byteCount == mContentByteLen)
                 {
-                    mBody = mBodyTemp.Trim();
+                    mBody = mBodyTemp;
                     mContentCharLen = mBody.Length;
                 }
                 else if (byteCount > mContentByteLen)

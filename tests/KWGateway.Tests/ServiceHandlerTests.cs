@@ -100,7 +100,7 @@ namespace KeyWordsGateway.Tests
         private static string DataFile(params int[][] lessons)
         {
             byte[] file = new byte[763];
-            file[0] = 1; // the firmware version: HTTPMessage trims white space off a body
+            file[0] = 1; // the firmware version
             file[364] = (byte)lessons.Length;
             for (int i = 0; i < lessons.Length; i++)
             {
@@ -135,6 +135,11 @@ namespace KeyWordsGateway.Tests
             answer = Login("dev1", "bob", "pw1");
             Assert.Contains("<status code=\"401\">", answer);
             Assert.Contains("<prompt>Wrong username or password</prompt>", answer);
+
+            // A header given twice.
+            Write(Request("dev2", "/login", "<data><username>ann</username><password>pw1</password></data>")
+                .Replace("Device-Address", "Cookie: a=1\r\nCookie: b=2\r\nDevice-Address"));
+            Assert.EndsWith("<token>1</token></data>", ReadMessage());
         }
 
         [Fact]

@@ -252,13 +252,9 @@ namespace KeyWordsGateway
 
                     closeSocket = false;
                 }
-                catch (ObjectDisposedException ex)
-                {
-                    closeSocket = false; // the listener was stopped: nothing to re-start
-                    ClientLogging.Instance.LogExceptionWithMessage(ex, "Could not re-start Server Socket");
-                }
                 catch (Exception ex)
                 {
+                    closeSocket = !(ex is ObjectDisposedException); // a stopped listener can't be re-started
                     ClientLogging.Instance.LogExceptionWithMessage(ex, "Could not re-start Server Socket");
                 }
             }

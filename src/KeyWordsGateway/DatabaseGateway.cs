@@ -307,7 +307,6 @@ namespace KeyWordsGateway
 
         public static string ProcessKeywordsRequest(string content)
         {
-            string data = string.Empty;
             string respMsg = string.Empty;
             string cmd = string.Empty;
 
@@ -391,8 +390,7 @@ namespace KeyWordsGateway
             SqlDataBaseInterface dbInter = SqlDataBaseInterface.Instance;
 
             dbInter.GetSqlRecord(TableName, WhereString, ReadField, Results);
-            String respMsg = CreateReturnMsg(Results, ReadField);
-            return respMsg;
+            return CreateReturnMsg(Results, ReadField);
         }
 
         private static string[] QueryFields = new string[13000]; 
@@ -413,22 +411,15 @@ namespace KeyWordsGateway
 
             SqlDataBaseInterface dbInter = SqlDataBaseInterface.Instance;
 
-
-            recCnt = 0;
             if (dbInter.GetSqlQuery(sqlString, QueryFields, ref recCnt, ref fieldCnt) > 0)
             {
                 int inLastRowID = dbInter.GetLastRowID();
- 
-                
-                String respMsg = CreateQueryReturnMsg(QueryFields, recCnt, fieldCnt, inLastRowID);
 
-                return respMsg;
+                return CreateQueryReturnMsg(QueryFields, recCnt, fieldCnt, inLastRowID);
             }
             else
             {
-                string aReturnMsg = "<SRP aid=\"kw\"><KWH v=\"2\" op=\"lg\"><RES a=\"dsl\"/></KWH></SRP>";
-
-                return aReturnMsg;
+                return "<SRP aid=\"kw\"><KWH v=\"2\" op=\"lg\"><RES a=\"dsl\"/></KWH></SRP>";
             }
 
         }
@@ -448,9 +439,7 @@ namespace KeyWordsGateway
 
             int data = dbInter.RunSql(sqlString);
 
-            String respMsg = CreateAllowReturnMsg(data);
-
-            return respMsg;
+            return CreateAllowReturnMsg(data);
         }
         private static string CreateReturnMsg(string[] results, string[] getfield)
         {
@@ -526,9 +515,7 @@ namespace KeyWordsGateway
                     count++;
                 }
 
-                String returnMessage = aReturnMsgDoc.OuterXml;
-
-                return returnMessage;
+                return aReturnMsgDoc.OuterXml;
 
         }
 
@@ -599,9 +586,7 @@ namespace KeyWordsGateway
                 nextNode.AppendChild(root);
             }
 
-            string returnMessage = aReturnMsgDoc.OuterXml;
-
-            return returnMessage;
+            return aReturnMsgDoc.OuterXml;
         }
 
          
@@ -644,10 +629,7 @@ namespace KeyWordsGateway
                 root.Attributes.Append(attribute);
                 nextNode.AppendChild(root);
 
-                String returnMessage = aReturnMsgDoc.OuterXml;
-
-
-                return returnMessage;
+                return aReturnMsgDoc.OuterXml;
             } 
         }
     }

@@ -55,8 +55,7 @@ namespace KeyWordsGateway
 
         public static string GetDefaultDataFolderPath()
         {
-            string dataFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + kDirSeparator + kAppName;
-            return dataFolder;
+            return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + kDirSeparator + kAppName;
         }
 
         public static string GetDorraTraProgramFilesPath()

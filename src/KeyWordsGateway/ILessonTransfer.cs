@@ -53,12 +53,11 @@ namespace KeyWordsGateway
  
         int QueryOneDeviceForKWData(byte[] strFileContent)
         {
-            int recordcnt = 0;
             int fileOffset = 0;
             int usrFileOffset = 0;
             int i;
             byte errct;
-            byte wpm, pf, wpmgoal, errgoal;
+            byte wpm, wpmgoal, errgoal;
             bool[] practiceField = new bool[6];
             int lessonCount = 0;
             int[] lessonIndex = new int[KEYWORDS_MAX_LESSONS+1];
@@ -86,7 +85,7 @@ namespace KeyWordsGateway
                 fileOffset += RP_USER_ID_LENGTH;                    // username_id[34];
 
                                                                     // USER FILE OFFSET (User Section)
-                fileOffset += (74);                                 // Which Lessons (actual Passage count) 
+                fileOffset += 74;                                   // Which Lessons (actual Passage count) 
                                                                     // Number of times each test has been taken 
                 usrFileOffset = fileOffset;
 
@@ -121,19 +120,17 @@ namespace KeyWordsGateway
 
                     fileOffset = usrFileOffset; //user file offset
 
-                    int pass = KEYWORDS_MAX_LESSONS;
-
-                        for (int j = 0; j < pass; j++)          //find the value in the LessonIndex array for this passage
+                        for (int j = 0; j < KEYWORDS_MAX_LESSONS; j++)          //find the value in the LessonIndex array for this passage
                         {
                             int passIndex = -1;               //set to a negative, to show that we haven't found a match
                             fileOffset+=2;  //skip the prefix and test values
 
-                            practiceField[0] = (strFileContent[fileOffset++] == 1) ? true : false;
-                            practiceField[1] = (strFileContent[fileOffset++] == 1) ? true : false;
-                            practiceField[2] = (strFileContent[fileOffset++] == 1) ? true : false;
-                            practiceField[3] = (strFileContent[fileOffset++] == 1) ? true : false;
-                            practiceField[4] = (strFileContent[fileOffset++] == 1) ? true : false;
-                            practiceField[5] = (strFileContent[fileOffset++] == 1) ? true : false;
+                            practiceField[0] = strFileContent[fileOffset++] == 1;
+                            practiceField[1] = strFileContent[fileOffset++] == 1;
+                            practiceField[2] = strFileContent[fileOffset++] == 1;
+                            practiceField[3] = strFileContent[fileOffset++] == 1;
+                            practiceField[4] = strFileContent[fileOffset++] == 1;
+                            practiceField[5] = strFileContent[fileOffset++] == 1;
 
                             fileOffset += 12; // for weighted WPM, PF avg pf lw wn
                             byte prefix = strFileContent[fileOffset++]; // for 0-lesson(10)index
@@ -181,8 +178,7 @@ namespace KeyWordsGateway
         /// <returns>The ASCII bytes of the string</returns>
         public static byte[] StrToByteArray(string str)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-            return encoding.GetBytes(str);
+            return Encoding.ASCII.GetBytes(str);
         }
     } // end LssonTransfer
  } // end namespace

@@ -231,8 +231,6 @@ namespace KeyWordsGateway
 
         public int GetStudentByUserNameAndPW()
         {
-            int result;
-
             String[] whereFields = 
 			{
                 kSqlString, mFields[USERNAME_FIELD].name, mFields[USERNAME_FIELD].stringValue,
@@ -240,8 +238,7 @@ namespace KeyWordsGateway
                 kStudentTableEnd
             };
             
-            result = GetStudent(whereFields);
-            return result;
+            return GetStudent(whereFields);
         }
 
         public int GetStudentByUserName()
@@ -264,16 +261,13 @@ namespace KeyWordsGateway
 
         public int GetStudentByRPID()
         {
-            int result;
-
             String[] whereFields = 
 			{
                 kSqlString, mFields[RPID_FIELD].name, mFields[RPID_FIELD].stringValue,
                 kStudentTableEnd
             };
 
-            result = GetStudent(whereFields);
-            return result;
+            return GetStudent(whereFields);
         }
 
         private int GetStudent(String[] whereFields)
@@ -336,7 +330,6 @@ namespace KeyWordsGateway
             SqlDataBaseInterface sqlDB = SqlDataBaseInterface.Instance;
             String[] whereFields = { kSqlInt, mFields[ID_FIELD].name, mFields[ID_FIELD].stringValue, kStudentTableEnd };
             sqlDB.UpdateSQLRecord(kStudentTable, whereFields, setFields);
-            return;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace KeyWordsGateway
                     }
                     else
                     {
-                        session = (DeviceSession)mDeviceSessions[inMACAddress];
+                        session = mDeviceSessions[inMACAddress];
                     }
                 }
 
@@ -161,17 +161,15 @@ namespace KeyWordsGateway
 
         public bool IsServerConnected()
         {
-            bool mIsConnected = false;
             if (serverConnection != null)
             {
-                mIsConnected = serverConnection.Connected();
+                return serverConnection.Connected();
             }
-            return mIsConnected;
+            return false;
         }
 
         private string ProcessRequest(HTTPMessage message)
         {
-            String response = String.Empty;
             DeviceRequest request = new DeviceRequest(message);
             if (!string.IsNullOrEmpty(request.mParseError))
             {
@@ -195,8 +193,7 @@ namespace KeyWordsGateway
             }
 
             ClientLogging.Instance.Log("Handling NEO request: " + request.mRequestID);
-            response = device.HandleRequest(request);
-            return response;
+            return device.HandleRequest(request);
         } 
     }
 }

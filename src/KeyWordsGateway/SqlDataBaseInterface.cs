@@ -188,11 +188,11 @@ namespace KeyWordsGateway
                 int j = 0;
                 int k = 0;
 
-                for (i = (int)0; i < records; i++)
+                for (i = 0; i < records; i++)
                 {
-                    for (j = (int)0; ; j++)
+                    for (j = 0; ; j++)
                     {
-                        rFields[k] = GetQueryValueElement((Int32)i, (Int32)j);
+                        rFields[k] = GetQueryValueElement(i, j);
 
                         if (rFields[k] == null)
                             break;

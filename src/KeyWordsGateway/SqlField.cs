@@ -12,7 +12,7 @@ namespace KeyWordsGateway
         {
             mName = name;
             mType = SqlFieldType.SqlString;
-            mValue = value.ToString();
+            mValue = value;
         }
 
         public SqlField(String name, int value)

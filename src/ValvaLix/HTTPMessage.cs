@@ -137,8 +137,7 @@ namespace ValvaLix
                 else if (byteCount > mContentByteLen)
                 {
                     int iTotalLen = enc.GetByteCount(inMessage);
-                    byte[] buffer = new byte[iTotalLen];
-                    buffer = enc.GetBytes(inMessage);
+                    byte[] buffer = enc.GetBytes(inMessage);
                     int pos = idx + 4;
                     if ((pos + mContentByteLen) < iTotalLen)
                     {
@@ -165,9 +164,7 @@ namespace ValvaLix
                 if (iTotalLen > pos)
                 {
 
-                    byte[] buffer = new byte[iTotalLen];
-                    buffer = enc.GetBytes(inMessage);
-          
+                    byte[] buffer = enc.GetBytes(inMessage);
                     leftOver = enc.GetString(buffer, pos, (iTotalLen - pos));
                 }
 

@@ -122,11 +122,11 @@ namespace KeyWordsGateway
         {
 
             // configure us to accept data on our local socket
-            Socket ourSockect = (Socket)ar.AsyncState;
+            Socket listenerSocket = (Socket)ar.AsyncState;
             Socket clientSocket;
             try
             {
-                clientSocket = ourSockect.EndAccept(ar);
+                clientSocket = listenerSocket.EndAccept(ar);
             }
             catch (ObjectDisposedException)
             {
@@ -134,7 +134,7 @@ namespace KeyWordsGateway
             }
             StateObject state = new StateObject();
             state.clientSocket  = clientSocket;
-            state.serverSocket = ourSockect;
+            state.serverSocket = listenerSocket;
             clientSocket.BeginReceive(state.buffer, 0, StateObject.BUFFER_SIZE, SocketFlags.None, new AsyncCallback(ReadCallback), state);
 
         }
@@ -344,7 +344,7 @@ namespace KeyWordsGateway
 
         private static string GetSQLDataRecord(XmlDocument aMsg)
         {
-            const string kStudentTableEnd = "End";
+            const string kFieldListEnd = "End";
 
             XmlNodeList aNodeList;
             string TableName = string.Empty;
@@ -371,7 +371,7 @@ namespace KeyWordsGateway
                     ReadField[count++] = aNode.Attributes["v"].Value;
                 }
             }
-            ReadField[count] = kStudentTableEnd;
+            ReadField[count] = kFieldListEnd;
 
             // find the WHERE part of the message
             aNodeList = aMsg.GetElementsByTagName("WHR");
@@ -385,7 +385,7 @@ namespace KeyWordsGateway
                     WhereString[count++] = aNode.Attributes["v"].Value;
                 }
             }
-            WhereString[count] = kStudentTableEnd;
+            WhereString[count] = kFieldListEnd;
 
             SqlDataBaseInterface dbInter = SqlDataBaseInterface.Instance;
 

@@ -35,7 +35,7 @@ namespace KeyWordsGateway
  
         public bool LessonSend(string username, byte[] msg)
         { 
-            bool sentToDevice = false;
+            bool studentFound = false;
 
 
             kwStudent = new KeyWordsStudent(username, "", "        -1");
@@ -45,10 +45,10 @@ namespace KeyWordsGateway
 
                 QueryOneDeviceForKWData(msg);
 
-                 sentToDevice = true;
+                 studentFound = true;
             }
 
-            return sentToDevice;
+            return studentFound;
         }
  
         int QueryOneDeviceForKWData(byte[] strFileContent)
@@ -180,5 +180,5 @@ namespace KeyWordsGateway
         {
             return Encoding.ASCII.GetBytes(str);
         }
-    } // end LssonTransfer
+    } // end ILessonTransfer
  } // end namespace

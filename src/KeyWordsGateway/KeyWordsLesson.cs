@@ -281,8 +281,8 @@ namespace KeyWordsGateway
         private int Exists()
         {
             int status;
-            string[] queryField = new string[12];
-            string[] queryWhere = new string[]
+            string[] resultsFields = new string[12];
+            string[] getFields = new string[]
             {
                 kSqlInt,    //condition type
                 kStudentLessonStudentLessonID,
@@ -304,9 +304,9 @@ namespace KeyWordsGateway
             SqlDataBaseInterface db = SqlDataBaseInterface.Instance;
             
 
-            status = db.GetSqlRecord(kStudentLessonTable, whereArray, queryWhere, queryField);
+            status = db.GetSqlRecord(kStudentLessonTable, whereArray, getFields, resultsFields);
             if (status == 1)
-                mFields[STUDENTLESSON_ID_FIELD].stringValue = queryField[STUDENTLESSON_ID_FIELD];
+                mFields[STUDENTLESSON_ID_FIELD].stringValue = resultsFields[STUDENTLESSON_ID_FIELD];
             return status;
         }        
     }

@@ -143,9 +143,9 @@ namespace KeyWordsGateway
                     string response = ProcessRequest(request);
                     serverConnection.BeginSendData(response);
                 }
-                catch (Exception exceptionHandling)
+                catch (Exception ex)
                 {
-                    ClientLogging.Instance.LogException(exceptionHandling);
+                    ClientLogging.Instance.LogException(ex);
                 }
                 request = serverConnection.GetNextMessage();
             }

@@ -119,7 +119,7 @@ namespace KeyWordsGateway
             }
         }
 
-        public int UpdateSQLRecord(String sqlTableType, String[] wFields, String[] sFields)
+        public int UpdateSQLRecord(String tableName, String[] wFields, String[] sFields)
         {
             int Records = -1;
 
@@ -129,7 +129,7 @@ namespace KeyWordsGateway
             {
                 try
                 {
-                    Records = UpdateRecord(sqlTableType, wFields, sFields);
+                    Records = UpdateRecord(tableName, wFields, sFields);
                 }
                 catch (DllNotFoundException e)
                 {
@@ -140,7 +140,7 @@ namespace KeyWordsGateway
             return Records;
         }
 
-        public int GetSqlRecord(String sqlTableType, String[] wFields, String[] gFields, String[] rFields)
+        public int GetSqlRecord(String tableName, String[] wFields, String[] gFields, String[] rFields)
         {
             int Records = -1;
 
@@ -150,7 +150,7 @@ namespace KeyWordsGateway
                 {
                     // Mono copies no [Out] String[] back, so the results come as pointers.
                     IntPtr[] results = new IntPtr[rFields.Length];
-                    Records = GetRecord(sqlTableType, wFields, gFields, results);
+                    Records = GetRecord(tableName, wFields, gFields, results);
                     for (int i = 0; i < results.Length; i++)
                     {
                         rFields[i] = Marshal.PtrToStringAnsi(results[i]);
@@ -209,7 +209,7 @@ namespace KeyWordsGateway
             return returnValue;
         }
 
-        public int InsertSqlRecord(String sqlTableType, String[] sFields)
+        public int InsertSqlRecord(String tableName, String[] sFields)
         {
             int Status = -1;
             // protects dll usage
@@ -217,7 +217,7 @@ namespace KeyWordsGateway
             {
                 try
                 {
-                    Status = InsertRecord(sqlTableType, sFields);
+                    Status = InsertRecord(tableName, sFields);
                 }
                 catch (DllNotFoundException e)
                 {

@@ -126,12 +126,12 @@ namespace ValvaLix
             if (contentLength > 0)
             {
                 
-                String mBodyTemp = inMessage.Substring(idx + 4);
-                int byteCount = enc.GetByteCount(mBodyTemp);
+                String bodyText = inMessage.Substring(idx + 4);
+                int byteCount = enc.GetByteCount(bodyText);
                 
                 if (byteCount == mContentByteLen)
                 {
-                    mBody = mBodyTemp;
+                    mBody = bodyText;
                     mContentCharLen = mBody.Length;
                 }
                 else if (byteCount > mContentByteLen)

@@ -595,42 +595,40 @@ namespace KeyWordsGateway
 
         private static string CreateAllowReturnMsg(int data)
         {
-            {
-                XmlAttribute attribute = null;
-                XmlElement root = null, nextNode;
+            XmlAttribute attribute = null;
+            XmlElement root = null, nextNode;
 
-                XmlDocument aReturnMsgDoc = new XmlDocument();
+            XmlDocument aReturnMsgDoc = new XmlDocument();
 
-                root = aReturnMsgDoc.CreateElement("SRP");
+            root = aReturnMsgDoc.CreateElement("SRP");
 
-                attribute = aReturnMsgDoc.CreateAttribute("aid");
-                attribute.Value = "kw";
-                root.Attributes.Append(attribute);
+            attribute = aReturnMsgDoc.CreateAttribute("aid");
+            attribute.Value = "kw";
+            root.Attributes.Append(attribute);
 
-                aReturnMsgDoc.AppendChild(root);
+            aReturnMsgDoc.AppendChild(root);
 
-                root = aReturnMsgDoc.CreateElement("KWH");
-                attribute = aReturnMsgDoc.CreateAttribute("v");
-                attribute.Value = NeoMgrVersion;
-                root.Attributes.Append(attribute);
+            root = aReturnMsgDoc.CreateElement("KWH");
+            attribute = aReturnMsgDoc.CreateAttribute("v");
+            attribute.Value = NeoMgrVersion;
+            root.Attributes.Append(attribute);
 
-                aReturnMsgDoc.DocumentElement.AppendChild(root);
+            aReturnMsgDoc.DocumentElement.AppendChild(root);
 
-                nextNode = root;
+            nextNode = root;
 
-                root = aReturnMsgDoc.CreateElement("RES");
-                attribute = aReturnMsgDoc.CreateAttribute("a");
-                attribute.Value = "alw";
-                root.Attributes.Append(attribute);
-                nextNode.AppendChild(root);
+            root = aReturnMsgDoc.CreateElement("RES");
+            attribute = aReturnMsgDoc.CreateAttribute("a");
+            attribute.Value = "alw";
+            root.Attributes.Append(attribute);
+            nextNode.AppendChild(root);
 
-                attribute = aReturnMsgDoc.CreateAttribute("d");
-                attribute.Value = data.ToString();
-                root.Attributes.Append(attribute);
-                nextNode.AppendChild(root);
+            attribute = aReturnMsgDoc.CreateAttribute("d");
+            attribute.Value = data.ToString();
+            root.Attributes.Append(attribute);
+            nextNode.AppendChild(root);
 
-                return aReturnMsgDoc.OuterXml;
-            } 
+            return aReturnMsgDoc.OuterXml;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.IO;
 using System.Security;
 using System.Xml;
 

@@ -1,6 +1,3 @@
-using System.Data.SqlClient;
-using System.Collections.Generic;
-
 namespace KeyWordsGateway
 {
 /// <summary>

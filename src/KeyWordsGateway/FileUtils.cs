@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO;
 using System.Diagnostics;
 
 using IWshRuntimeLibrary;
 using Microsoft.VisualBasic.FileIO;
-using System.Windows.Forms;
 
 namespace KeyWordsGateway
 {
@@ -93,12 +91,12 @@ namespace KeyWordsGateway
 
         public static string GetDorraTraCommonAppDataPath()
         {
-            return GetCommonAppDataFolder() + @"\DorraTra";
+            return GetCommonAppDataFolder() + kFolderSeperator + kPelrovexFolderName;
         }
 
         public static string GetDorraTraAppDataPath()
         {
-            return GetAppDataFolder() + @"\DorraTra";
+            return GetAppDataFolder() + kFolderSeperator + kPelrovexFolderName;
         }
 
         public static string GetAppDataFolder()
@@ -113,7 +111,7 @@ namespace KeyWordsGateway
 
         public static string GetProductApplicationDataFolder()
         {
-            return GetAppDataFolder() + @"\KeywordsGateway";
+            return GetAppDataFolder() + kFolderSeperator + kAppName;
         }
 
         /// <summary>
@@ -206,7 +204,7 @@ namespace KeyWordsGateway
                 // Case-insensitive extension match. A null culture means the current culture.
                 if (filepath.EndsWith(kTextFileExt, true, null))
                 {
-                    shortcutPath = destinationFolder.FullName + @"\";
+                    shortcutPath = destinationFolder.FullName + kFolderSeperator;
                     shortcutPath += Path.GetFileName(filepath) + kShortcutExt;
                     // An existing shortcut is never overwritten. Its source path is reported back
                     // instead.
